@@ -6,6 +6,9 @@ using ScheduleOne.Product;
 using ScheduleOne.UI.Phone.Messages;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
+
+[assembly: MelonInfo(typeof(HighBaller.Main), HighBaller.Main.MelonName, "1.0.0", "HighBaller")]
 
 namespace HighBaller;
 
@@ -19,9 +22,10 @@ public class Main : MelonMod
 
     /// <summary>
     /// Messages are dropped unless debug mode is on or bypassConfig is set. When both error and
-    /// warning are passed, error wins.
+    /// warning are passed, error wins. Without bypassConfig every message is debug-only already, so
+    /// debug changes nothing.
     /// </summary>
-    public static void Log(string message, bool error = false, bool warning = false, bool bypassConfig = false)
+    public static void Log(string message, bool error = false, bool warning = false, bool bypassConfig = false, bool debug = false)
     {
         if (!Config.DebugModeEnabled.Value && !bypassConfig) return;
 

@@ -8,6 +8,8 @@ using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Product;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(HighBaller.Main), HighBaller.Main.MelonName, "1.0.0", "HighBaller")]
+
 namespace HighBaller;
 
 public class Main : MelonMod
@@ -21,9 +23,10 @@ public class Main : MelonMod
 
     /// <summary>
     /// Output is silent unless debug mode is on or bypassConfig is set. If both error and warning
-    /// are set, error wins.
+    /// are set, error wins. Without bypassConfig every message is debug-only already, so debugOnly
+    /// changes nothing.
     /// </summary>
-    public static void Log(string message, bool error = false, bool warning = false, bool bypassConfig = false)
+    public static void Log(string message, bool error = false, bool warning = false, bool bypassConfig = false, bool debugOnly = false)
     {
         if (!Config.DebugModeEnabled.Value && !bypassConfig)
             return;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FishNet;
 using HighBaller.Core;
 using HighBaller.Core.Models;
 using ScheduleOne.Economy;

@@ -7,8 +7,6 @@ using ScheduleOne.UI.Phone;
 using ScheduleOne.Product;
 using ScheduleOne.Economy;
 using ScheduleOne.Quests;
-using FishNet.Managing.Timing;
-using FishNet;
 using UnityEngine;
 using ScheduleOne.DevUtilities;
 
@@ -45,7 +43,7 @@ namespace HighBaller.Patches.Contracts
             }
 
             // Custom NPCs in any mode other than the default keep the original evaluation.
-            if (__instance != null && Config.GetCustomNpcMode(__instance.NPC) >= Config.CustomNpcModes.OffersOnly)
+            if (__instance != null && Config.GetCustomNpcMode(__instance.NPC) >= S1APINPCHandling.NoAutomation)
             {
                 return true;
             }
@@ -83,9 +81,9 @@ namespace HighBaller.Patches.Contracts
                 return;
             }
 
-            // Custom NPCs in OffersOnly mode or higher get no automation here, including
+            // Custom NPCs in NoAutomation mode or higher get no automation here, including
             // auto-accept.
-            if (Config.GetCustomNpcMode(__instance.NPC) >= Config.CustomNpcModes.OffersOnly)
+            if (Config.GetCustomNpcMode(__instance.NPC) >= S1APINPCHandling.NoAutomation)
             {
                 Main.Log($"OfferContractPatch: skipping automation for custom NPC: {(__instance.customerData != null ? __instance.customerData.name : "unknown")}");
                 return;

@@ -146,9 +146,9 @@ namespace HighBaller.Patches.CounterOffer
                 return;
             }
 
-            // Custom NPCs in OffersAndAcceptance mode or higher keep the counteroffer the game
+            // Custom NPCs in Exclude mode or higher keep the counteroffer the game
             // opened.
-            if (Config.GetCustomNpcMode(customer.NPC) < Config.CustomNpcModes.OffersAndAcceptance)
+            if (Config.GetCustomNpcMode(customer.NPC) < S1APINPCHandling.Exclude)
             { 
                 var (newQuantity, newAmount) = DealCalculator.FindOptimalQuantity(customer, product, quantity, price);
                 // The offer is only raised, never lowered.

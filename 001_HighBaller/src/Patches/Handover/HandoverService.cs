@@ -1,6 +1,4 @@
-using FishNet.Managing;
 using HarmonyLib;
-using ScheduleOne.Dialogue;
 using ScheduleOne.Economy;
 using ScheduleOne.Product;
 using ScheduleOne.ItemFramework;
@@ -9,7 +7,6 @@ using ScheduleOne.DevUtilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FishNet;
 
 namespace HighBaller.Patches.Handover
 {
@@ -31,8 +28,8 @@ namespace HighBaller.Patches.Handover
                 return true;
             }
 
-            // Custom NPCs set to OffersOnly or higher keep the manual handover.
-            if (Config.GetCustomNpcMode(__instance?.NPC) >= Config.CustomNpcModes.OffersOnly)
+            // Custom NPCs set to NoAutomation or higher keep the manual handover.
+            if (Config.GetCustomNpcMode(__instance?.NPC) >= S1APINPCHandling.NoAutomation)
             {
                 Main.Log(
                     $"Auto handover skipped for custom NPC: {(__instance.customerData != null ? __instance.customerData.name : "unknown")}");

@@ -30,11 +30,11 @@ namespace HighBaller.Patches.Contracts
                 return;
             }
 
-            // Global per-NPC toggle: skip automation for this customer when CustomNPC mode is Counter Only or higher.
+            // Global per-NPC toggle: skip automation for this customer when CustomNPC mode is NoAutomation or higher.
             var npc = __instance.NPC;
             var mode = Config.GetCustomNpcMode(npc);
-            // NPCs in CounterOffer mode or higher are left fully manual here.
-            if (mode >= NpcOverride.CounterOffer)
+            // NPCs in NoAutomation mode or higher are left fully manual here.
+            if (mode >= S1APINPCHandling.NoAutomation)
             {
                 Main.Log($"OfferContractPatch: skipping automation for custom NPC: {(__instance.customerData != null ? __instance.customerData.name : "unknown")}");
                 return;

@@ -14,7 +14,7 @@ namespace HighBaller.Patches.CounterOffer
 {
     /// <summary>
     /// When the counter-offer window opens, it proposes a better quantity and price unless the
-    /// NPC's mode is AutomateDeals or higher.
+    /// NPC's mode is Exclude or higher.
     /// </summary>
     [HarmonyPatch(typeof(CounterofferInterface), nameof(CounterofferInterface.Open))]
     public static class CounterofferInterfacePostOpenPatch
@@ -28,7 +28,7 @@ namespace HighBaller.Patches.CounterOffer
                 Main.Log("Counteroffer open automation skipped because the UI, product, or customer is unavailable.", false, true);
                 return;
             }
-            if (Config.GetCustomNpcMode(customer.NPC) < NpcOverride.AutomateDeals)
+            if (Config.GetCustomNpcMode(customer.NPC) < S1APINPCHandling.Exclude)
             {
                 var (bestQuantity, newPrice) = DealCalculator.FindOptimalQuantity(
                     customer,

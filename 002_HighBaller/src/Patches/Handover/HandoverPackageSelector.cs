@@ -4,7 +4,6 @@ using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Product.Packaging;
-using Il2CppScheduleOne.Quality;
 using HighBaller.Core.Models;
 
 /// <summary>

@@ -19,7 +19,7 @@ namespace HighBaller.Patches.Handover
     {
         /// <summary>
         /// Returns true, so the manual flow runs, when auto handover is off or the NPC's mode is
-        /// CounterOffer or higher.
+        /// NoAutomation or higher.
         /// </summary>
         public static bool Prefix(Customer __instance)
         {
@@ -30,7 +30,7 @@ namespace HighBaller.Patches.Handover
 
                 // Opted-out NPCs keep the manual handover. This uses the same threshold as the
                 // offer automation.
-                if (mode >= NpcOverride.CounterOffer)
+                if (mode >= S1APINPCHandling.NoAutomation)
                 {
                     Main.Log(
                         $"Auto handover skipped for custom NPC: {(__instance.customerData != null ? __instance.customerData.name : "unknown")}"
