@@ -32,24 +32,13 @@ void Play(string[] a)
     switch (a[0])
     {
         case "offer" when a.Length == 5:
-            var product = Product(a[2]);
-            Customer(a[1]).OfferContract(new ContractInfo
-            {
-                Payment = Number(a[4]),
-                Products = new ProductList { entries = [new ProductList.Entry { ProductID = product.ID, Quantity = (int)Number(a[3]) }] }
-            });
+            Customer(a[1]).OfferContract(World.Order(Product(a[2]), (int)Number(a[3]), Number(a[4])));
             break;
         case "accept" when a.Length == 2:
             Customer(a[1]).AcceptContractClicked();
             break;
         case "counter" when a.Length == 2:
-            var customer = Customer(a[1]);
-            var offer = customer.OfferedContractInfo ?? throw new FormatException($"{a[1]} has no open order");
-            var entry = offer.Products.entries[0];
-            world.OpenApp(world.Messages);
-            world.Messages.currentConversation = customer.NPC.MSGConversation;
-            world.Counteroffer.Open(Registry.GetItem<ProductDefinition>(entry.ProductID)!, entry.Quantity, offer.Payment,
-                customer.NPC.MSGConversation!, customer.SendCounteroffer);
+            if (!world.OpenCounteroffer(Customer(a[1]))) throw new FormatException($"{a[1]} has no open order");
             Console.WriteLine($"  Counter-offer screen: {Describe()}");
             break;
         case "qty" or "price" or "product" when a.Length == 2:
@@ -63,7 +52,9 @@ void Play(string[] a)
             world.Counteroffer.Send();
             break;
         case "complete" when a.Length == 2:
-            Customer(a[1]).CompleteContractDialogueChosen();
+            var buyer = Customer(a[1]);
+            if (buyer.CurrentContract == null) throw new FormatException($"{a[1]} has no deal to complete");
+            buyer.CompleteContractDialogueChosen();
             break;
         case "select" when a.Length == 2:
             world.OpenApp(world.ProductsApp);
@@ -101,7 +92,7 @@ void Play(string[] a)
         case "screen" when a.Length == 1:
             MelonHost.RunFrame();
             foreach (var drawn in GUI.Drawn)
-                Console.WriteLine($"  {drawn.Kind,-6} {drawn.Rect,-22} {drawn.Text.Replace("\n", " / ")}");
+                Console.WriteLine($"  {drawn.Kind,-6} {drawn.Rect,-22} {drawn.Style?.fontSize,2} {drawn.Text.Replace("\n", " / ")}");
             break;
         default:
             throw new FormatException($"unknown action or wrong arguments: {string.Join(' ', a)}");

@@ -149,6 +149,26 @@ public class World
         Inventory.slots.Add(slot);
     }
 
+    /// <summary>An order as a customer texts it.</summary>
+    public static ContractInfo Order(ProductDefinition product, int quantity, float payment) => new()
+    {
+        Payment = payment,
+        Products = new ProductList { entries = [new ProductList.Entry { ProductID = product.ID, Quantity = quantity }] }
+    };
+
+    /// <summary>The player taps counter-offer on the customer's open order; false without one.</summary>
+    public bool OpenCounteroffer(Customer customer)
+    {
+        var offer = customer.OfferedContractInfo;
+        if (offer == null) return false;
+        var entry = offer.Products.entries[0];
+        OpenApp(Messages);
+        Messages.currentConversation = customer.NPC.MSGConversation;
+        Counteroffer.Open(Registry.GetItem<ProductDefinition>(entry.ProductID)!, entry.Quantity, offer.Payment,
+            customer.NPC.MSGConversation!, customer.SendCounteroffer);
+        return true;
+    }
+
     /// <summary>Opens the phone on one app, as tapping its icon does.</summary>
     public void OpenApp(MonoBehaviour app)
     {

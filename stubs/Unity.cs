@@ -275,8 +275,8 @@ namespace UnityEngine
         public GUIStyle label = new("label");
     }
 
-    /// <summary>One control drawn this frame: its kind, text and rect on screen.</summary>
-    public record GUIDrawn(string Kind, string Text, Rect Rect);
+    /// <summary>One control drawn this frame: its kind, text, rect on screen and style.</summary>
+    public record GUIDrawn(string Kind, string Text, Rect Rect, GUIStyle? Style = null);
 
     public static class GUI
     {
@@ -289,8 +289,8 @@ namespace UnityEngine
 
         private static Rect OnScreen(Rect r) => new(r.x + _origin.x, r.y + _origin.y, r.width, r.height);
 
-        public static void Label(Rect position, string text, GUIStyle style) => Drawn.Add(new("label", text, OnScreen(position)));
-        public static void Box(Rect position, string text, GUIStyle style) => Drawn.Add(new("box", text, OnScreen(position)));
+        public static void Label(Rect position, string text, GUIStyle style) => Drawn.Add(new("label", text, OnScreen(position), style));
+        public static void Box(Rect position, string text, GUIStyle style) => Drawn.Add(new("box", text, OnScreen(position), style));
 
         public static bool Button(Rect position, string text)
         {

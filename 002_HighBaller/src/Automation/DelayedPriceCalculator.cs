@@ -19,7 +19,7 @@ public class DelayedPriceCalculator(ProductDefinition product, List<CustomerAppe
     /// <summary>
     /// Prices tried per frame, so a wide range does not stall a single frame.
     /// </summary>
-    private const int PricesPerFrame = 20;
+    private const int PricesPerFrame = 100;
 
     private object? _coroutine;
     private bool _cancelled;
