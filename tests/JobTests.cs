@@ -286,9 +286,6 @@ public class JobTests
     {
         var world = Host.Start();
         world.OpenApp(world.ContactsApp);
-        world.ContactPanel.Open(world.Contacts["dana"]);
-        Assert.DoesNotContain(Host.Screen(), d => d.Text.StartsWith("Contact Information"));
-
         world.ContactPanel.Open(world.Contacts["beth"]);
         var shown = Host.Screen();
         Assert.Equal("Beth Carter", shown.ValueOf("Name:")!.Text);
@@ -296,6 +293,9 @@ public class JobTests
         Assert.Equal("$1980.00 (88.00% of Max Daily)", shown.ValueOf("Daily Spend Limit:")!.Text);
         Assert.Equal(["  1. Tuesday", "  2. Saturday"], shown.Where(d => d.Text.Contains(". ")).Select(d => d.Text));
         Assert.Contains(shown, d => d.Text == "Crystal - $260.00 × 3 (Appeal: 0.533)");
+
+        world.ContactPanel.Open(world.Contacts["dana"]);
+        Assert.DoesNotContain(Host.Screen(), d => d.Text.StartsWith("Contact Information"));
     }
 
     [Fact]

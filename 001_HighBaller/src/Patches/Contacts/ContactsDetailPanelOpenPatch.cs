@@ -25,6 +25,7 @@ namespace HighBaller.Patches.Contacts
             {
                 Main.Log("Not a customer");
                 // Refreshed here so the panel never keeps showing a previous customer's details.
+                Melon<Main>.Instance.UIHandler.UpdateContactInfoPanel(null);
                 Melon<Main>.Instance.UIHandler.UpdateSalesInfoPanel(null);
                 return;
             }

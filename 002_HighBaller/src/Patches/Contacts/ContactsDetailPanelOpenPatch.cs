@@ -27,6 +27,8 @@ namespace HighBaller.Patches.Contacts
             if (customer == null)
             {
                 Main.Log("Not a customer");
+                // Hidden so the contact panel never keeps showing a previous customer's details.
+                Melon<Main>.Instance.UIHandler.UpdateContactInfoPanel(null);
                 Melon<Main>.Instance.UIHandler.UpdateSalesInfoPanel(null);
                 return;
             }
