@@ -285,13 +285,14 @@ public class JobTests
     public void ContactPanel_ShowsACustomer_AndNothingForOtherContacts()
     {
         var world = Host.Start();
+        world.Clock.CurrentDay = EDay.Thursday;
         world.OpenApp(world.ContactsApp);
         world.ContactPanel.Open(world.Contacts["beth"]);
         var shown = Host.Screen();
         Assert.Equal("Beth Carter", shown.ValueOf("Name:")!.Text);
         Assert.Equal("Sam Reyes", shown.ValueOf("Assigned Dealer:")!.Text);
         Assert.Equal("$1980.00 (88.00% of Max Daily)", shown.ValueOf("Daily Spend Limit:")!.Text);
-        Assert.Equal(["  1. Tuesday", "  2. Saturday"], shown.Where(d => d.Text.Contains(". ")).Select(d => d.Text));
+        Assert.Equal(["  1. Saturday", "  2. Tuesday"], shown.Where(d => d.Text.Contains(". ")).Select(d => d.Text));
         Assert.Contains(shown, d => d.Text == "Crystal - $260.00 × 3 (Appeal: 0.533)");
 
         world.ContactPanel.Open(world.Contacts["dana"]);

@@ -75,7 +75,7 @@ public class RuleTests
     {
         var world = Host.Start(Host.Automation + "AutoContractAcceptedEnabled = true\nAutoDealWindow = Current\n");
         var alex = world.Customer("alex")!;
-        foreach (var (time, window) in new[] { (1300, "Afternoon"), (100, "Late Night"), (2300, "Late Night"), (500, "Morning") })
+        foreach (var (time, window) in new[] { (100, "Late Night"), (1000, "Afternoon"), (2300, "Late Night"), (500, "Morning") })
         {
             world.Clock.CurrentTime = time;
             alex.OfferedContractInfo = World.Order(world.Products["haze"], 10, 300);
