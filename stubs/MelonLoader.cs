@@ -64,7 +64,7 @@ namespace MelonLoader
         {
             var info = assembly.GetCustomAttribute<MelonInfoAttribute>()
                        ?? throw new InvalidOperationException($"{assembly.GetName().Name} has no [MelonInfo]");
-            MelonPreferences.Load();
+            if (Mods.Count == 0) MelonPreferences.Load();
             var mod = (MelonMod)Activator.CreateInstance(info.SystemType)!;
             mod.Info = info;
             mod.HarmonyInstance = new HarmonyLib.Harmony(info.Name);
@@ -78,7 +78,10 @@ namespace MelonLoader
             return mod;
         }
 
-        /// <summary>Removes every mod's patches and coroutines, so a mod can be loaded again.</summary>
+        /// <summary>
+        /// Removes every mod's patches and coroutines, so a mod can be loaded again; the first mod
+        /// loaded after this reads the preferences file anew.
+        /// </summary>
         public static void UnloadAll()
         {
             foreach (var mod in Mods) mod.HarmonyInstance.UnpatchAll(mod.HarmonyInstance.Id);
@@ -217,11 +220,8 @@ namespace MelonLoader
             : base(identifier, displayName, description, oldIdentifier)
         {
             _validator = validator;
-            DefaultValue = defaultValue;
             Value = defaultValue;
         }
-
-        public T DefaultValue { get; }
 
         public T Value
         {

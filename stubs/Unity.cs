@@ -89,8 +89,6 @@ namespace UnityEngine
         public T? GetComponent<T>() where T : class => _components.OfType<T>().FirstOrDefault();
 
         internal IEnumerable<Component> AllComponents() => _components;
-
-        public void SetActive(bool value) => activeSelf = value;
     }
 
     public class Component : Object
@@ -120,7 +118,6 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled = true;
     }
 
     public class MonoBehaviour : Behaviour
@@ -292,6 +289,7 @@ namespace UnityEngine
         public static void Label(Rect position, string text, GUIStyle style) => Drawn.Add(new("label", text, OnScreen(position), style));
         public static void Box(Rect position, string text, GUIStyle style) => Drawn.Add(new("box", text, OnScreen(position), style));
 
+        /// <summary>A click is a mouse-up inside the button.</summary>
         public static bool Button(Rect position, string text)
         {
             var rect = OnScreen(position);
