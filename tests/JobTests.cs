@@ -105,6 +105,14 @@ public class JobTests
         world.Counteroffer.SetProduct(world.Products["crystal"]);
         Assert.NotEqual((hazeQuantity, hazePrice), (world.Counteroffer.quantity, world.Counteroffer.PriceSelector.SelectedAmount));
         Assert.EndsWith("Meets minimum of 98%", world.CounterofferText());
+
+        // At the max spend the new product's best price is the same $599, but rounding wants 10 units.
+        world = Host.Start(Host.Automation + "RoundQuantityToNearest5 = true\n");
+        alex = world.Customer("alex")!;
+        alex.OfferContract(World.Order(world.Products["haze"], 12, 599));
+        world.OpenCounteroffer(alex);
+        world.Counteroffer.SetProduct(world.Products["crystal"]);
+        Assert.Equal((10, 599f), (world.Counteroffer.quantity, world.Counteroffer.PriceSelector.SelectedAmount));
     }
 
     [Fact]

@@ -64,8 +64,8 @@ public class RuleTests
 
         var fit = HandoverPackageSelector.FindOptimalPackages([Stock(1, "baggies", 6), Stock(5, "jars", 4)], 12);
         Assert.Equal([("jars", 2), ("baggies", 2)], fit.Select(p => (p.Slot, p.AvailableQuantity)));
-        // The greedy pass takes the box and leaves 2 that the untouched jars cannot make.
-        Assert.Empty(HandoverPackageSelector.FindOptimalPackages([Stock(10, "box", 1), Stock(4, "jars", 3)], 12));
+        // The greedy pass takes the box and leaves 2 that the jars cannot make; the jars alone fit.
+        Assert.Equal([("jars", 3)], HandoverPackageSelector.FindOptimalPackages([Stock(10, "box", 1), Stock(4, "jars", 3)], 12).Select(p => (p.Slot, p.AvailableQuantity)));
         Assert.Empty(HandoverPackageSelector.FindOptimalPackages([Stock(5, "jars", 4)], 21));
         Assert.Empty(HandoverPackageSelector.FindOptimalPackages([Stock(5, "jars", 4)], 0));
     }

@@ -116,7 +116,7 @@ internal class PanelRenderer
         panel.Position.x = Mathf.Clamp(panel.Position.x, 0, Screen.width - width);
         panel.Position.y = Mathf.Clamp(panel.Position.y, 0, Screen.height - height);
 
-        // This is never reset, so it also tints every GUI call drawn after this one.
+        // Reset to the default at the end, so it tints only this panel.
         GUI.backgroundColor = Color.black;
 
         DrawPanelBackground(panel, width, height);
@@ -128,6 +128,8 @@ internal class PanelRenderer
         DrawPanelHeader(panel, width);
 
         DrawPanelButtons(panel, width);
+
+        GUI.backgroundColor = Color.white;
     }
 
     private void DrawPanelBackground(PanelState panel, float width, float height)
@@ -236,7 +238,7 @@ internal class PanelRenderer
     /// scale is shared by all panels.
     /// </summary>
     private const int MaxGuiScale = 10;
-    private static int _guiScale = 1;
+    private static int _guiScale = 0;
     private static GUIStyle? _salesPanelStyle;
     private static GUIStyle? _salesHeaderStyle;
     private GUIStyle? _sectionHeaderStyle;
@@ -280,9 +282,9 @@ internal class PanelRenderer
 
     private void ChangeGuiScale(int delta)
     {
-        // Scale stays within 1 to 10. The initial styles equal these formulas at scale 0, so the
-        // first "+" press jumps the section font from 16 to 18.
-        _guiScale = Mathf.Clamp(_guiScale + delta, 1, MaxGuiScale);
+        // Scale stays within 0 to 10. The initial styles equal these formulas at scale 0, so the
+        // first "+" press takes the section font from 16 to 17.
+        _guiScale = Mathf.Clamp(_guiScale + delta, 0, MaxGuiScale);
         ApplyGuiScale();
     }
 

@@ -162,30 +162,30 @@ internal class SalesInfoFormatter
                     if (contentLines[i].Contains("Optimal Price:"))
                     {
                         contentLines[i] = "<label>Optimal Price:</label> <value>" +
-                                          FormatCurrency(optimalPrice) + "</value>\n";
+                                          FormatCurrency(optimalPrice) + "</value>";
                     }
                     else if (contentLines[i].Contains("Expected Revenue:"))
                     {
                         contentLines[i] = "<label>Expected Revenue:</label> <value>" +
                                           FormatCurrency(optimalRevenue) + " (" +
-                                          FormatCurrency(optimalRevenuePerUnit) + "/unit)</value>\n";
+                                          FormatCurrency(optimalRevenuePerUnit) + "/unit)</value>";
                     }
                     else if (contentLines[i].Contains("Units Needed:"))
                     {
                         contentLines[i] =
                             "<label>Units Needed:</label> <value>" + unitsNeeded +
-                            "</value>\n";
+                            "</value>";
                     }
                     else if (contentLines[i].Contains("No-Loss Price:"))
                     {
                         contentLines[i] = "<label>No-Loss Price:</label> <value>" +
-                                          FormatCurrency(noLossPrice) + "</value>\n";
+                                          FormatCurrency(noLossPrice) + "</value>";
                     }
                     else if (contentLines[i].Contains("Max Markup:"))
                     {
                         // Markup is measured against the base price. For example, a base of 50 and
                         // an optimal price of 65 give 30.0%.
-                        contentLines[i] = $"<label>Max Markup:</label> <value>{((optimalPrice - entry.Definition.Price) / entry.Definition.Price * 100):F1}%</value>\n";
+                        contentLines[i] = $"<label>Max Markup:</label> <value>{((optimalPrice - entry.Definition.Price) / entry.Definition.Price * 100):F1}%</value>";
                     }
                 }
 

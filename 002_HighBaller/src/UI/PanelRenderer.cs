@@ -21,13 +21,13 @@ internal class PanelRenderer
     private readonly PanelState _salesPanel;
     private GUIStyle _sectionHeaderStyle;
 
-    // GUI scale steps, from 1 up to MaxGuiScale.
+    // GUI scale steps, from 0 (the initial styles) up to MaxGuiScale.
     private const int MaxGuiScale = 10;
     /// <summary>
     /// This is static, so the scale is shared by all panels. The styles start at base sizes until
-    /// the first +/- press; one press of + gives scale 2, an info font of 16.
+    /// the first +/- press; one press of + gives scale 1, an info font of 15.
     /// </summary>
-    private static int _guiScale = 1;
+    private static int _guiScale = 0;
 
     internal PanelRenderer(PanelState salesPanel, PanelState contactPanel)
     {
@@ -139,6 +139,8 @@ internal class PanelRenderer
         DrawPanelContent(panel, width, height);
         DrawPanelHeader(panel, width);
         DrawPanelButtons(panel, width);
+        // Restores the default so the black tint doesn't carry over to later GUI calls.
+        GUI.backgroundColor = Color.white;
     }
 
     private void DrawPanelBackground(PanelState panel, float width, float height)
@@ -269,7 +271,7 @@ internal class PanelRenderer
     private void ChangeGuiScale(int delta)
     {
         // Example: scale 3 gives a section font of 19 and top padding of 10 + 12 = 22.
-        _guiScale = Mathf.Clamp(_guiScale + delta, 1, MaxGuiScale);
+        _guiScale = Mathf.Clamp(_guiScale + delta, 0, MaxGuiScale);
         ApplyGuiScale();
     }
 

@@ -143,15 +143,15 @@ internal class SalesInfoFormatter
                 string[] lines = _salesPanel.Content.Split('\n');
                 for (int i = 0; i < lines.Length; i++)
                     if (lines[i].Contains("Optimal Price:"))
-                        lines[i] = $"<label>Optimal Price:</label> <value>{FormatCurrency(startingPrice)}</value>\n";
+                        lines[i] = $"<label>Optimal Price:</label> <value>{FormatCurrency(startingPrice)}</value>";
                     else if (lines[i].Contains("Expected Revenue:"))
-                        lines[i] = $"<label>Expected Revenue:</label> <value>{FormatCurrency(maxRevenue)} ({FormatCurrency(maxRevenuePerUnit)}/unit)</value>\n";
+                        lines[i] = $"<label>Expected Revenue:</label> <value>{FormatCurrency(maxRevenue)} ({FormatCurrency(maxRevenuePerUnit)}/unit)</value>";
                     else if (lines[i].Contains("Units Needed:"))
-                        lines[i] = $"<label>Units Needed:</label> <value>{maxUnits}</value>\n";
+                        lines[i] = $"<label>Units Needed:</label> <value>{maxUnits}</value>";
                     else if (lines[i].Contains("No-Loss Price:"))
-                        lines[i] = $"<label>No-Loss Price:</label> <value>{FormatCurrency(nolossPrice)}</value>\n";
+                        lines[i] = $"<label>No-Loss Price:</label> <value>{FormatCurrency(nolossPrice)}</value>";
                     else if (lines[i].Contains("Max Markup:"))
-                        lines[i] = $"<label>Max Markup:</label> <value>{((startingPrice - entry.Definition.Price) / entry.Definition.Price) * 100f:F1}%</value>\n";
+                        lines[i] = $"<label>Max Markup:</label> <value>{((startingPrice - entry.Definition.Price) / entry.Definition.Price) * 100f:F1}%</value>";
 
                 _salesPanel.Content = string.Join("\n", lines);
             });

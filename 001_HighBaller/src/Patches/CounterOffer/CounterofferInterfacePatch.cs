@@ -41,7 +41,7 @@ namespace HighBaller.Patches.CounterOffer
             float price = offer.Price;
             // The comparison value passed is a quarter of the current price, e.g. 400 becomes 100.
             var (newQuantity, newAmount)=DealCalculator.FindOptimalQuantity(customer, newProduct, quantity, price * 0.25f);
-            if (Mathf.Approximately(newAmount, price)) return; // Opening price matches original price, no need to evaluate.
+            if (Mathf.Approximately(newAmount, price) && newQuantity == quantity) return; // Price and quantity already match, no need to evaluate.
 
             // ChangeAmount and ChangeQuantity take deltas. The price is truncated first, e.g.
             // target 300 from 250.6 gives a change of 50.

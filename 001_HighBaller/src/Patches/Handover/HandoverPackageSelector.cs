@@ -56,17 +56,16 @@ public static class HandoverPackageSelector
             return selectedPackages;
         }
 
-        // The leftover amount is searched only among slots that the greedy pass did not use.
-        var exactMatch = FindExactMatch(
-            sortedPackages.Where(p => !selectedPackages.Any(sp => sp.Slot.Equals(p.Slot))).ToList(),
-            remainingQuantity);
+        // The greedy pass can overshoot an exact fit, so the whole quantity is searched again
+        // among all slots.
+        var exactMatch = FindExactMatch(sortedPackages, targetQuantity);
 
         if (exactMatch == null)
         {
             return new List<ProductPackage<T>>();
         }
 
-        selectedPackages.AddRange(exactMatch);
+        selectedPackages = exactMatch;
 
         return selectedPackages;
     }

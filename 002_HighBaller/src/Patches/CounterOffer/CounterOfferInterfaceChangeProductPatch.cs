@@ -43,8 +43,8 @@ namespace HighBaller.Patches.CounterOffer
                 basePrice * 0.25f
             );
 
-            // If the computed price equals the current one, the screen is left untouched.
-            if (Mathf.Approximately(newPrice, basePrice)) return;
+            // If the computed price and quantity equal the current ones, the screen is left untouched.
+            if (Mathf.Approximately(newPrice, basePrice) && bestQuantity == quantity) return;
 
             // Both selectors take deltas, e.g. price 300 to 350 is +50 and quantity 10 to 12 is
             // +2.

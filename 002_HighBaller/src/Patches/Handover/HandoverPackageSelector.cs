@@ -13,8 +13,8 @@ public static class HandoverPackageSelector
 {
     /// <summary>
     /// Returns an empty list when the target is zero or less, when total stock is too small, or
-    /// when no exact sum exists. It fills greedily from the largest size first, then searches for
-    /// an exact match among the untouched slots.
+    /// when no exact sum exists. It fills greedily from the largest size first, then, if that
+    /// misses, searches all slots for an exact match of the whole quantity.
     /// </summary>
     public static List<ProductPackage<T>> FindOptimalPackages<T>(List<ProductPackage<T>> availablePackages, int targetQuantity)
     {
@@ -55,15 +55,11 @@ public static class HandoverPackageSelector
         // If we still need more units, try to find a combination that exactly matches
         if (remainingQuantity > 0)
         {
-            // Any slot used by the greedy pass is left out whole, so its leftover packages are not
-            // reconsidered here.
-            List<ProductPackage<T>> remainingPackages = orderedPackages
-                .Where(p => !selectedPackages.Any(sp => sp.Slot.Equals(p.Slot))) // Exclude already used slots
-                .ToList();
-
-            List<ProductPackage<T>>? exactMatch = FindExactMatch(remainingPackages, remainingQuantity);
+            // The greedy choice can overshoot an exact fit, so every slot is searched again for
+            // the whole quantity.
+            List<ProductPackage<T>>? exactMatch = FindExactMatch(orderedPackages, targetQuantity);
             if (exactMatch != null)
-                selectedPackages.AddRange(exactMatch);
+                selectedPackages = exactMatch;
             else
                 // If no exact match, return empty list - wasteful handovers are not allowed
                 return new List<ProductPackage<T>>();
