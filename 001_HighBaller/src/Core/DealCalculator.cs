@@ -44,14 +44,14 @@ namespace HighBaller.Core
             // each.
             var expectedValue =
                 Customer.GetValueProposition(initialOfferProduct,
-                    (float)initialOfferData.Payment / (float)initialOfferData.Quantity);
+                    initialOfferData.Payment / initialOfferData.Quantity);
 
             var productEnjoyment = customer.GetProductEnjoyment(product);
             // Maps enjoyment -1..1 to 0..1, so 0 becomes 0.5.
             var enjoymentFactor = Mathf.InverseLerp(-1f, 1f, productEnjoyment);
 
             // price is the total, so the per-unit price is price / quantity.
-            var valueProposition = Customer.GetValueProposition(product, (float)price / (float)quantity);
+            var valueProposition = Customer.GetValueProposition(product, price / quantity);
             // With r = quantity / original quantity, this is 1 - min(|min(r^0.6, 2) - 1|, 1). r =
             // 1 gives 1, r = 0.5 gives about 0.66, r = 2 about 0.48, and r at or above about 3.17
             // gives 0.
@@ -59,7 +59,7 @@ namespace HighBaller.Core
                 Mathf.Lerp(1f,
                     0f, Mathf.Abs(
                         Mathf.Lerp(0f, 2f,
-                            Mathf.Pow((float)quantity / (float)initialOfferData.Quantity, 0.6f) * 0.5f) - 1f));
+                            Mathf.Pow((float)quantity / initialOfferData.Quantity, 0.6f) * 0.5f) - 1f));
 
             // Accept outright when the quantity-scaled value beats the original.
             if (valueProposition * quantityMultiplier > expectedValue)
@@ -111,12 +111,12 @@ namespace HighBaller.Core
 
             var orderDays = new List<EDay>();
             customerData.GetOrderDays(customer.CurrentAddiction,
-                (float)customer.NPC.RelationData.RelationDelta / 5f, orderDays);
+                customer.NPC.RelationData.RelationDelta / 5f, orderDays);
 
-            var suggestedOrderDays = Math.Max((int)orderDays.Count, 1);
+            var suggestedOrderDays = Math.Max(orderDays.Count, 1);
             var individualSpend =
-                (customerData.GetAdjustedWeeklySpend((float)customer.NPC.RelationData.RelationDelta / 5f) /
-                 (float)suggestedOrderDays);
+                (customerData.GetAdjustedWeeklySpend(customer.NPC.RelationData.RelationDelta / 5f) /
+                 suggestedOrderDays);
 
             return (individualSpend * 3, individualSpend);
         }
@@ -146,11 +146,11 @@ namespace HighBaller.Core
             if (minSuccessProbability < 0)
                 minSuccessProbability = Config.MinSuccessProbability.Value;
             // The upper bound sits just under maxSpend: 100 gives 99, and 100.5 gives 100.
-            var lowPrice = (int)Math.Floor(maxSpend - 0.01f);
-            var initialLow = Math.Min((int)valueToBeat, lowPrice);
+            var highPrice = (int)Math.Floor(maxSpend - 0.01f);
+            var lowPrice = Math.Min((int)valueToBeat, highPrice);
             // If no probed price passes, the current price is returned, even when it is above the
             // bound.
-            var lowBest = (int)valueToBeat;
+            var bestPrice = (int)valueToBeat;
 
             // Without a given offer, the first product line of the offered contract is used.
             // Failing that, the request itself is used as the original offer.
@@ -186,7 +186,7 @@ namespace HighBaller.Core
 
                 // Log the details of the binary search
                 Main.Log(
-                    $"Binary Search Start - Product: {product.ID}, Price: {valueToBeat}, MaxSpend: {maxSpend}, Quantity: {quantity}, MinProbability: {minSuccessProbability}, Low: {initialLow}, High: {lowPrice}", false, false);
+                    $"Binary Search Start - Product: {product.ID}, Price: {valueToBeat}, MaxSpend: {maxSpend}, Quantity: {quantity}, MinProbability: {minSuccessProbability}, Low: {lowPrice}, High: {highPrice}", false, false);
             }
 
             // 20 halvings cover a range of about a million prices.
@@ -195,37 +195,37 @@ namespace HighBaller.Core
             for (var step = 0; step < maxSteps; step++)
             {
                 // Exit if the search space is exhausted
-                if (initialLow >= lowPrice)
+                if (lowPrice >= highPrice)
                 {
                     break;
                 }
 
                 // Integer division floors the midpoint, so the upper bound is never probed inside
                 // the loop.
-                var midPrice = (initialLow + lowPrice) / 2;
+                var midPrice = (lowPrice + highPrice) / 2;
                 var probability =
                     CalculateSuccessProbability(customer, product, quantity, midPrice, initialOfferData);
 
                 if (probability >= minSuccessProbability)
                 {
-                    initialLow = midPrice + 1;
+                    lowPrice = midPrice + 1;
 
                     // When the range closes, the upper bound is probed once. This check needs a
                     // strictly greater probability, unlike the >= above.
-                    if (initialLow == lowPrice)
+                    if (lowPrice == highPrice)
                     {
-                        lowBest = CalculateSuccessProbability(customer, product, quantity, midPrice + 1,
+                        bestPrice = CalculateSuccessProbability(customer, product, quantity, midPrice + 1,
                             initialOfferData) > minSuccessProbability
                             ? (midPrice + 1)
                             : midPrice;
                         break;
                     }
 
-                    lowBest = midPrice;
+                    bestPrice = midPrice;
                 }
                 else
                 {
-                    lowPrice = midPrice;
+                    highPrice = midPrice;
                 }
             }
 
@@ -233,12 +233,12 @@ namespace HighBaller.Core
             if (log)
             {
                 Main.Log("Binary Search Complete:", false, false);
-                Main.Log($"  Final bestFailingPrice: {lowBest}", false, false);
+                Main.Log($"  Final bestFailingPrice: {bestPrice}", false, false);
                 Main.Log(
-                    $"  Final Probability: {CalculateSuccessProbability(customer, product, quantity, lowBest, initialOfferData)}", false, false);
+                    $"  Final Probability: {CalculateSuccessProbability(customer, product, quantity, bestPrice, initialOfferData)}", false, false);
             }
 
-            return lowBest;
+            return bestPrice;
         }
 
         /// <summary>
@@ -254,22 +254,22 @@ namespace HighBaller.Core
                 return (Math.Max(initialQuantity, 1), Math.Max((int)initialPrice, 1));
             }
 
-            var (individualMaxSpend, _) = CalculateSpendingLimits(customer);
+            var (maxSpend, _) = CalculateSpendingLimits(customer);
             (int bestQuantity, int bestPrice) result;
             if (!Config.IncreaseQuantityEnabled.Value)
             {
-                var price = FindOptimalPrice(customer, product, initialQuantity, initialPrice, individualMaxSpend, -1, initialOfferData);
+                var price = FindOptimalPrice(customer, product, initialQuantity, initialPrice, maxSpend, -1, initialOfferData);
                 result = (initialQuantity, price);
             }
             else
             {
                 // First compute the baseline at the current quantity.
-                var baselinePrice = FindOptimalPrice(customer, product, initialQuantity, initialPrice, individualMaxSpend, -1, initialOfferData);
+                var baselinePrice = FindOptimalPrice(customer, product, initialQuantity, initialPrice, maxSpend, -1, initialOfferData);
                 var bestQty = initialQuantity;
                 var bestPriceLocal = baselinePrice;
 
                 // Only attempt to increase the quantity if the price is below the spending limit
-                if (bestPriceLocal < Math.Floor(individualMaxSpend * 0.99f))
+                if (bestPriceLocal < Math.Floor(maxSpend * 0.99f))
                 {
                     var q = initialQuantity;
                     const int maxIterations = 20;
@@ -278,14 +278,14 @@ namespace HighBaller.Core
                         // Stops at the first quantity whose best price does not rise, after at
                         // most 20 extra units.
                         q += 1; // Increment by 1 to avoid skipping higher quantities
-                        var newPrice = FindOptimalPrice(customer, product, q, initialPrice, individualMaxSpend, -1, initialOfferData);
+                        var newPrice = FindOptimalPrice(customer, product, q, initialPrice, maxSpend, -1, initialOfferData);
                         if (newPrice <= bestPriceLocal)
                             break; // Stop if there is no improvement in the price
                         bestQty = q;
                         bestPriceLocal = newPrice;
 
                         // Exit if the price is already at the spending limit
-                        if (bestPriceLocal >= Math.Floor(individualMaxSpend * 0.99f))
+                        if (bestPriceLocal >= Math.Floor(maxSpend * 0.99f))
                             break;
                     }
                 }
@@ -296,7 +296,7 @@ namespace HighBaller.Core
             // Optionally round the chosen quantity to the nearest 5.
             if (Config.RoundQuantityToNearest5.Value)
             {
-                result = RoundQuantityToFive(customer, product, result, individualMaxSpend, initialOfferData);
+                result = RoundQuantityToFive(customer, product, result, maxSpend, initialOfferData);
             }
 
             return result;
@@ -304,15 +304,15 @@ namespace HighBaller.Core
 
         /// <summary>
         /// Rounds half away from zero to a multiple of 5, at least 5: 12 gives 10, 13 gives 15, and
-        /// 2 gives 5. Despite the name lower, the result can be above the input. It is kept only if
-        /// the re-priced offer passes.
+        /// 2 gives 5. The result can be above the input. It is kept only if the re-priced offer
+        /// passes.
         /// </summary>
         private static (int bestQuantity, int bestPrice) RoundQuantityToFive(Customer customer,
             ProductDefinition product, (int bestQuantity, int bestPrice) result, float maxSpend,
             InitialOfferData initialOfferData)
         {
-            var lower = Math.Max(5, (int)Math.Round(result.bestQuantity / 5.0, MidpointRounding.AwayFromZero) * 5);
-            if (lower == result.bestQuantity)
+            var rounded = Math.Max(5, (int)Math.Round(result.bestQuantity / 5.0, MidpointRounding.AwayFromZero) * 5);
+            if (rounded == result.bestQuantity)
             {
                 return result;
             }
@@ -340,15 +340,15 @@ namespace HighBaller.Core
 
             // Starting at price 1 means a search with no passing price returns 1, which the > 1
             // check below rejects.
-            var priceAtLower = FindOptimalPrice(customer, product, lower, 1f, maxSpend, -1, initialOfferData);
-            var probAtLower = CalculateSuccessProbability(customer, product, lower, priceAtLower, initialOfferData);
-            if (priceAtLower > 1 && probAtLower >= Config.MinSuccessProbability.Value)
+            var roundedPrice = FindOptimalPrice(customer, product, rounded, 1f, maxSpend, -1, initialOfferData);
+            var roundedProbability = CalculateSuccessProbability(customer, product, rounded, roundedPrice, initialOfferData);
+            if (roundedPrice > 1 && roundedProbability >= Config.MinSuccessProbability.Value)
             {
-                Main.Log($"Quantity rounded {result.bestQuantity} -> {lower}, price {result.bestPrice} -> {priceAtLower} (probability {probAtLower:F3})", false, false);
-                return (lower, priceAtLower);
+                Main.Log($"Quantity rounded {result.bestQuantity} -> {rounded}, price {result.bestPrice} -> {roundedPrice} (probability {roundedProbability:F3})", false, false);
+                return (rounded, roundedPrice);
             }
 
-            Main.Log($"Quantity rounding {result.bestQuantity} -> {lower} rejected (price {priceAtLower}, probability {probAtLower:F3}); keeping {result.bestQuantity}", false, false);
+            Main.Log($"Quantity rounding {result.bestQuantity} -> {rounded} rejected (price {roundedPrice}, probability {roundedProbability:F3}); keeping {result.bestQuantity}", false, false);
             return result;
         }
     }
