@@ -157,7 +157,7 @@ namespace HighBaller.Helpers
                                        ordersPerWeek *
                                        Mathf.Lerp(0.66f, 1.5f, enjoyment);
             // Unit price with the same factor: price 10 gives 10.8.
-            var min = price * Mathf.Lerp(0.66f, 1.5f, enjoyment);
+            var adjustedPrice = price * Mathf.Lerp(0.66f, 1.5f, enjoyment);
             // 108 / 10 rounds to 11. Quantity is at least 1 even when the budget is below one
             // unit's price.
             var quantity = Mathf.Clamp(Mathf.RoundToInt(totalMoneyForProduct / price), 1, 1000);
@@ -170,7 +170,7 @@ namespace HighBaller.Helpers
             }
 
             // Payment rounds to the nearest 5: 10.8 * 11 = 118.8, giving 120.
-            var payment = Mathf.RoundToInt(min * quantity / 5f) * 5;
+            var payment = Mathf.RoundToInt(adjustedPrice * quantity / 5f) * 5;
 
             return new PaymentQuantityResult
             {

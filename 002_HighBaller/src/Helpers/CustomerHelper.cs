@@ -89,18 +89,13 @@ namespace HighBaller.Helpers
 
             var productEnjoyment = customer.GetProductEnjoyment(product,
                 Il2CppScheduleOne.Economy.StandardsMethod.GetCorrespondingQuality(customer.customerData.Standards));
-            float priceRatio;
-            {
-                var price = overridePrice ?? product.Price;
-                priceRatio = price / product.MarketValue;
-            }
+            var price = overridePrice ?? product.Price;
+            var priceRatio = price / product.MarketValue;
             // Mathf.Lerp clamps its t to 0..1. The term falls from +1 at price 0 to 0 at market
             // value and -1 at twice market value, staying -1 beyond that. Example: price 15 and
             // market 10 give ratio 1.5, t 0.75 and a term of -0.5.
             var priceFactor = Mathf.Lerp(1f, -1f, priceRatio / 2f);
-            var result = productEnjoyment + priceFactor;
-
-            return result;
+            return productEnjoyment + priceFactor;
         }
 
         /// <summary>
@@ -150,7 +145,7 @@ namespace HighBaller.Helpers
             }
 
             // Calculate quantitySignificance from the product enjoyment
-            var quantitySignificance = (float)customer.GetProductEnjoyment(product, quality);
+            var quantitySignificance = customer.GetProductEnjoyment(product, quality);
 
             // Calculate suggestedOrderDays
             var suggestedOrderDays = 7;
@@ -160,16 +155,15 @@ namespace HighBaller.Helpers
             {
                 var orderDays = new Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.GameTime.EDay>();
                 customerData.GetOrderDays(customer.CurrentAddiction,
-                    (float)customer.NPC.RelationData.RelationDelta / 5f, orderDays);
-                suggestedOrderDays = Math.Max((int)orderDays.Count, 1);
+                    customer.NPC.RelationData.RelationDelta / 5f, orderDays);
+                suggestedOrderDays = Math.Max(orderDays.Count, 1);
             }
 
             // Example: weekly spend 700 over 7 days is 100. Enjoyment 0.5 gives a factor of 1.08,
             // so 108 per day. Lerp clamps enjoyment outside 0..1 to a factor of 0.66 or 1.5.
             var dailySpend =
-                (customerData.GetAdjustedWeeklySpend((float)customer.NPC.RelationData.RelationDelta / 5f) /
-                 1f /
-                 (float)suggestedOrderDays) *
+                (customerData.GetAdjustedWeeklySpend(customer.NPC.RelationData.RelationDelta / 5f) /
+                 suggestedOrderDays) *
                 Mathf.Lerp(0.66f, 1.5f, quantitySignificance);
 
             var adjustedPrice = price * Mathf.Lerp(0.66f, 1.5f, quantitySignificance);
@@ -181,13 +175,13 @@ namespace HighBaller.Helpers
             {
                 // Integer division truncates before rounding, so this rounds down to a multiple of
                 // 5: 14 becomes 10 and 19 becomes 15.
-                suggestedQuantity = Mathf.RoundToInt((float)(suggestedQuantity / 5)) * 5;
+                suggestedQuantity = Mathf.RoundToInt(suggestedQuantity / 5) * 5;
             }
 
             // Payment rounds to the nearest 5, and Mathf.RoundToInt takes the even integer on
             // exact halves. Example: 10.8 × 11 = 118.8, and /5 = 23.76, giving 120.
             var suggestedPayment =
-                (float)Mathf.RoundToInt(adjustedPrice * suggestedQuantity / 5f) * 5;
+                Mathf.RoundToInt(adjustedPrice * suggestedQuantity / 5f) * 5;
 
             return new Core.Models.PaymentQuantityResult
             {
