@@ -42,22 +42,20 @@ internal static class CustomerInfoFormatter
         // RelationDelta divided by 5 is passed as the relationship factor, the same factor used
         // for the spend below.
         customerData.GetOrderDays(customer.CurrentAddiction, relationData.RelationDelta / 5f, orderDays);
-        var sortedOrderDays = new List<EDay>();
-        foreach (var day in orderDays) sortedOrderDays.Add(day);
-        float adjustedDailyMaxSpend = customerData.GetAdjustedWeeklySpend(relationData.RelationDelta / 5f);
+        float adjustedWeeklySpend = customerData.GetAdjustedWeeklySpend(relationData.RelationDelta / 5f);
         // Weekly spend times 3, spread over the order days. Example: 700 over 2 days gives 700 * 3
         // / 2 = 1050. With no order days the float division gives infinity or NaN rather than
         // throwing.
-        float maxDailySpend = adjustedDailyMaxSpend * 3f / sortedOrderDays.Count;
+        float maxDailySpend = adjustedWeeklySpend * 3f / orderDays.Count;
         // Percentage of the spend at factor 1. Example: 350 against 500 gives 70.
-        float dailyPercent = adjustedDailyMaxSpend / customerData.GetAdjustedWeeklySpend(1f) * 100f;
+        float dailyPercent = adjustedWeeklySpend / customerData.GetAdjustedWeeklySpend(1f) * 100f;
 
         sb.Append("<section>Financial Information</section>\n")
           .Append("<label>Max Spend:</label> <value>").Append(FormatCurrency(customerData.MaxWeeklySpend)).Append("</value>\n")
           .Append("<label>Min Spend:</label> <value>").Append(FormatCurrency(customerData.MinWeeklySpend)).Append("</value>\n")
           .Append($"<label>Daily Spend Limit:</label> <value>{FormatCurrency(maxDailySpend)} ({dailyPercent:F2}% of Max Daily)</value>\n");
 
-        var sortedDays = GetSortedOrderDays(sortedOrderDays, currentDay);
+        var sortedDays = GetSortedOrderDays(orderDays, currentDay);
 
         sb.Append("<section>Schedule Information</section>\n<label>Next Order Days:</label>\n");
         for (int i = 0; i < sortedDays.Count; i++)

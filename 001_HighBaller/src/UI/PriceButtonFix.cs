@@ -33,10 +33,7 @@ internal static class PriceButtonFix
             else continue;
             if (!Wired.Add(button.GetInstanceID())) continue;
 
-            var target = detail;
-            // Captured per button so each listener keeps its own step of +1 or -1.
-            float captured = delta;
-            button.onClick.AddListener(new UnityAction(() => Click(target, captured)));
+            button.onClick.AddListener(new UnityAction(() => Click(detail, delta)));
             Main.Log($"Wired Products asking-price '{button.name}' button ({delta:+0;-0})");
         }
     }

@@ -46,15 +46,15 @@ internal static class CustomerInfoFormatter
         }
         
         // Add schedule info
-        var currentDaySchedule = new Il2CppSystem.Collections.Generic.List<EDay>();
+        var orderDays = new Il2CppSystem.Collections.Generic.List<EDay>();
         // The relation is passed as RelationDelta / 5, e.g. 2.5 becomes 0.5. The same scaled value
         // feeds the spend calculation below.
-        customerData.GetOrderDays(customer.CurrentAddiction, relationData.RelationDelta / 5f, currentDaySchedule);
+        customerData.GetOrderDays(customer.CurrentAddiction, relationData.RelationDelta / 5f, orderDays);
         
         // Get managed list for easier iteration
         var scheduleDays = new System.Collections.Generic.List<EDay>();
         // The list is copied into a managed list so LINQ can sort it.
-        foreach (var day in currentDaySchedule)
+        foreach (var day in orderDays)
         {
             scheduleDays.Add(day);
         }

@@ -24,21 +24,19 @@ internal static class PriceButtonFix
 
         foreach (var btn in detail.GetComponentsInChildren<Button>(true))
         {
-            var t = btn.transform.parent;
+            var parent = btn.transform.parent;
             // Only buttons whose grandparent is named "AskingPrice" are touched.
-            if (t == null || t.parent == null || t.parent.name != "AskingPrice") continue;
+            if (parent == null || parent.parent == null || parent.parent.name != "AskingPrice") continue;
             float change;
             if (btn.name == "Add") change = 1f;
             else if (btn.name == "Remove") change = -1f;
             else continue;
             // The ID is recorded only for Add/Remove buttons that pass the checks above.
             if (!Wired.Add(btn.GetInstanceID())) continue;
-            var target = detail;
-            var delta = change;
             // The explicit cast is needed because the Il2Cpp onClick takes an Il2Cpp UnityAction,
             // not a System.Action.
-            btn.onClick.AddListener((UnityAction)new System.Action(() => Click(target, delta)));
-            Main.Log($"Wired Products asking-price '{btn.name}' button ({delta:+0;-0})");
+            btn.onClick.AddListener((UnityAction)new System.Action(() => Click(detail, change)));
+            Main.Log($"Wired Products asking-price '{btn.name}' button ({change:+0;-0})");
         }
     }
 
