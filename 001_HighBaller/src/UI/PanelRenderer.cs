@@ -28,10 +28,10 @@ internal class PanelRenderer
                 textColor = Color.white
             },
             padding = new RectOffset(
-                MaxGuiScale,
-                MaxGuiScale,
-                MaxGuiScale,
-                MaxGuiScale
+                10,
+                10,
+                10,
+                10
             )
         };
 
@@ -41,7 +41,7 @@ internal class PanelRenderer
             fontStyle = FontStyle.Bold,
             normal = { textColor = Color.white },
             alignment = TextAnchor.MiddleLeft,
-            padding = new RectOffset(MaxGuiScale, 0, 0, 0)
+            padding = new RectOffset(10, 0, 0, 0)
         };
 
         _sectionHeaderStyle = new GUIStyle(GUI.skin.label)
@@ -49,7 +49,7 @@ internal class PanelRenderer
             fontSize = 16,
             fontStyle = FontStyle.Bold,
             normal = { textColor = new Color(0.9f, 0.9f, 1f) },
-            padding = new RectOffset(0, 0, MaxGuiScale, 5)
+            padding = new RectOffset(0, 0, 10, 5)
         };
 
         _infoLabelStyle = new GUIStyle(GUI.skin.label)
@@ -57,14 +57,14 @@ internal class PanelRenderer
             fontSize = 14,
             fontStyle = FontStyle.Bold,
             normal = { textColor = new Color(0.8f, 0.8f, 0.8f) },
-            padding = new RectOffset(MaxGuiScale, 0, 2, 2)
+            padding = new RectOffset(10, 0, 2, 2)
         };
 
         _infoValueStyle = new GUIStyle(GUI.skin.label)
         {
             fontSize = 14,
             normal = { textColor = new Color(1f, 0.95f, 0.8f) },
-            padding = new RectOffset(MaxGuiScale, 0, 2, 8)
+            padding = new RectOffset(10, 0, 2, 8)
         };
 
         _infoValueHighlightStyle = new GUIStyle(GUI.skin.label)
@@ -72,7 +72,7 @@ internal class PanelRenderer
             fontSize = 14,
             fontStyle = FontStyle.Bold,
             normal = { textColor = new Color(0.3f, 1f, 0.4f) },
-            padding = new RectOffset(MaxGuiScale, 0, 2, 8)
+            padding = new RectOffset(10, 0, 2, 8)
         };
     }
 
@@ -234,8 +234,7 @@ internal class PanelRenderer
     }
 
     /// <summary>
-    /// Also serves as the fixed 10 px padding in InitializeStyles. _guiScale is static, so the
-    /// scale is shared by all panels.
+    /// The highest GUI scale. _guiScale is static, so the scale is shared by all panels.
     /// </summary>
     private const int MaxGuiScale = 10;
     private static int _guiScale = 0;

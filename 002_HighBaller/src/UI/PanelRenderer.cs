@@ -46,7 +46,7 @@ internal class PanelRenderer
                 background = Texture2D.whiteTexture,
                 textColor = Color.white
             },
-            padding = new RectOffset(MaxGuiScale, MaxGuiScale, MaxGuiScale, MaxGuiScale)
+            padding = new RectOffset(10, 10, 10, 10)
         };
 
         _salesHeaderStyle = new GUIStyle(GUI.skin.label)
@@ -55,7 +55,7 @@ internal class PanelRenderer
             fontStyle = FontStyle.Bold,
             normal = { textColor = Color.white },
             alignment = TextAnchor.MiddleLeft,
-            padding = new RectOffset(MaxGuiScale, 0, 0, 0)
+            padding = new RectOffset(10, 0, 0, 0)
         };
 
         _sectionHeaderStyle = new GUIStyle(GUI.skin.label)
@@ -63,7 +63,7 @@ internal class PanelRenderer
             fontSize = 16,
             fontStyle = FontStyle.Bold,
             normal = { textColor = new Color(0.9f, 0.9f, 1f) },
-            padding = new RectOffset(0, 0, MaxGuiScale, 5)
+            padding = new RectOffset(0, 0, 10, 5)
         };
 
         _infoLabelStyle = new GUIStyle(GUI.skin.label)
@@ -71,14 +71,14 @@ internal class PanelRenderer
             fontSize = 14,
             fontStyle = FontStyle.Bold,
             normal = { textColor = new Color(0.8f, 0.8f, 0.8f) },
-            padding = new RectOffset(MaxGuiScale, 0, 2, 2)
+            padding = new RectOffset(10, 0, 2, 2)
         };
 
         _infoValueStyle = new GUIStyle(GUI.skin.label)
         {
             fontSize = 14,
             normal = { textColor = new Color(1f, 0.95f, 0.8f) },
-            padding = new RectOffset(MaxGuiScale, 0, 2, 8)
+            padding = new RectOffset(10, 0, 2, 8)
         };
 
         _infoValueHighlightStyle = new GUIStyle(GUI.skin.label)
@@ -86,7 +86,7 @@ internal class PanelRenderer
             fontSize = 14,
             fontStyle = FontStyle.Bold,
             normal = { textColor = new Color(0.3f, 1f, 0.4f) },
-            padding = new RectOffset(MaxGuiScale, 0, 2, 8)
+            padding = new RectOffset(10, 0, 2, 8)
         };
     }
 
@@ -278,14 +278,14 @@ internal class PanelRenderer
     private void ApplyGuiScale()
     {
         _sectionHeaderStyle.fontSize = 16 + _guiScale;
-        _sectionHeaderStyle.padding = new RectOffset(0, 0, MaxGuiScale + _guiScale * 4, 5 + _guiScale * 2);
+        _sectionHeaderStyle.padding = new RectOffset(0, 0, 10 + _guiScale * 4, 5 + _guiScale * 2);
         _infoLabelStyle.fontSize = 14 + _guiScale;
-        _infoLabelStyle.padding = new RectOffset(MaxGuiScale, 0, 2 + _guiScale * 4, 2 + _guiScale * 4);
+        _infoLabelStyle.padding = new RectOffset(10, 0, 2 + _guiScale * 4, 2 + _guiScale * 4);
         _infoValueStyle.fontSize = 14 + _guiScale;
-        _infoValueStyle.padding = new RectOffset(MaxGuiScale + _guiScale * 8, 0, 2 + _guiScale * 2,
+        _infoValueStyle.padding = new RectOffset(10 + _guiScale * 8, 0, 2 + _guiScale * 2,
             8 + _guiScale * 4);
         _infoValueHighlightStyle.fontSize = 14 + _guiScale;
-        _infoValueHighlightStyle.padding = new RectOffset(MaxGuiScale + _guiScale * 8, 0, 2 + _guiScale * 2,
+        _infoValueHighlightStyle.padding = new RectOffset(10 + _guiScale * 8, 0, 2 + _guiScale * 2,
             8 + _guiScale * 4);
     }
 }
