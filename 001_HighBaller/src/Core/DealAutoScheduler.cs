@@ -11,8 +11,9 @@ namespace HighBaller.Core
     {
         /// <summary>
         /// Maps the current game time to a DealWindow option numbered as the EDealWindow index plus
-        /// 1. A window with 120 minutes or less left moves to the next one, wrapping from the last
-        /// to the first. A missing TimeManager or an error gives LateNight; no match gives Morning.
+        /// 1. A window with WINDOW_CUTOFF_MINS minutes or less left moves to the next one, wrapping
+        /// from the last to the first. A missing TimeManager or an error gives LateNight; no match
+        /// gives Morning.
         /// </summary>
         private static DealWindow ResolveCurrentWindowOption()
         {
@@ -27,7 +28,7 @@ namespace HighBaller.Core
 
                 var timeOfDay = timeManager.CurrentTime;
                 var actualTime = TimeManager.GetMinSumFrom24HourTime(timeOfDay);
-                var minRemainingIntervalMinutes = 120;
+                var minRemainingIntervalMinutes = ScheduleOne.UI.Phone.Messages.DealWindowSelector.WINDOW_CUTOFF_MINS;
 
                 for (var i = 0; i < 4; i++)
                 {
@@ -56,8 +57,8 @@ namespace HighBaller.Core
                     {
                         var remainingMinutes = windowEnd - comparableActual;
 
-                        // The remaining time must be strictly more than 120 minutes; exactly 120
-                        // falls back.
+                        // The remaining time must be strictly more than the cutoff; exactly the
+                        // cutoff falls back.
                         if (remainingMinutes > minRemainingIntervalMinutes)
                         {
                             Main.Log($"Window 5: current time {timeOfDay} -> window {window} (option {i + 1}).");
