@@ -165,8 +165,8 @@ public static class Config
             foreach (var item in all)
             {
                 if (item == null) continue;
-                var npc2 = _s1NpcField!.GetValue(item) as ScheduleOne.NPCs.NPC;
-                if (npc2 == null || npc2 != npc) continue;
+                var s1Npc = _s1NpcField!.GetValue(item) as ScheduleOne.NPCs.NPC;
+                if (s1Npc == null || s1Npc != npc) continue;
                 var isCustom = _isCustomField!.GetValue(item);
                 // Any IsCustomNPC value other than a boolean true counts as not custom.
                 return (isCustom is bool flag && flag) ? _customNpcHandling.Value : S1APINPCHandling.Include;

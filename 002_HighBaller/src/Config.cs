@@ -94,12 +94,12 @@ public static class Config
             foreach (var api in all)
             {
                 if (api == null) continue;
-                var s1 = _s1NpcField.GetValue(api) as Il2CppScheduleOne.NPCs.NPC;
-                if (s1 == null || s1 != npc) continue;
-                var c = _isCustomField.GetValue(api);
+                var s1Npc = _s1NpcField.GetValue(api) as Il2CppScheduleOne.NPCs.NPC;
+                if (s1Npc == null || s1Npc != npc) continue;
+                var isCustom = _isCustomField.GetValue(api);
                 // The first wrapper around this NPC decides. Only a boxed true counts as custom;
                 // false, null or another type gives Include.
-                return c is true ? _customNpcHandling.Value : S1APINPCHandling.Include;
+                return isCustom is true ? _customNpcHandling.Value : S1APINPCHandling.Include;
             }
         }
         catch (System.Exception e)

@@ -67,7 +67,7 @@ public static class OfferEvaluator
             : new InitialOfferData { ProductId = offer.Product.ID, Quantity = Math.Max(offer.Quantity, 1), Payment = Math.Max(offer.Price, 1f) };
 
         var probability = DealCalculator.CalculateSuccessProbability(offer.Customer, offer.Product, offer.Quantity, offer.Price, initialOffer);
-        var maxSpend = DealCalculator.CalculateSpendingLimits(offer.Customer).Item1;
+        var maxSpend = DealCalculator.CalculateSpendingLimits(offer.Customer).MaxSpend;
         var minProbability = Config.MinSuccessProbability.Value;
 
         var text = $"Success chance: {probability * 100f:F1}%";

@@ -13,7 +13,7 @@ public static class PriceOptimizer
     public static float EvaluatePriceAcceptance(ProductDefinition product, List<CustomerAppeal> appeals, float price)
     {
         var maxSpender = appeals
-            .OrderByDescending(ca => DealCalculator.CalculateSpendingLimits(ca.Customer).Item1)
+            .OrderByDescending(ca => DealCalculator.CalculateSpendingLimits(ca.Customer).MaxSpend)
             .FirstOrDefault();
         return maxSpender == null ? 0f : CustomerHelper.GetProductAppeal(product, maxSpender.Customer, price);
     }

@@ -138,7 +138,7 @@ internal class SalesInfoFormatter
         // The search upper bound is the highest first spending limit among known customers, or
         // three times market value when none are known.
         var maxSpenderLimit = appeals.Count > 0
-            ? appeals.Max(ca => DealCalculator.CalculateSpendingLimits(ca.Customer).Item1)
+            ? appeals.Max(ca => DealCalculator.CalculateSpendingLimits(ca.Customer).MaxSpend)
             : entry.Definition.MarketValue * 3;
         // Example: a top spending limit of 150 and a market value of 40 give max(149, 80) = 149.
         // The search range is therefore 1 to 149.

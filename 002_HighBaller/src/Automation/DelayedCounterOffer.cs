@@ -13,7 +13,7 @@ namespace HighBaller.Automation;
 /// Accepting goes through AcceptContractClicked and a counter-offer through SendCounteroffer, so the
 /// patches on those schedule the deal as if the player had tapped.
 /// </summary>
-public class DelayedCounterOffer(Customer npc, ProductDefinition? product, int bestQuantity, float newPrice, bool acceptOnly)
+public class DelayedCounterOffer(Customer customer, ProductDefinition? product, int bestQuantity, float newPrice, bool acceptOnly)
 {
     /// <summary>
     /// Seconds every automatic reply waits, so it does not arrive the instant the order does.
@@ -31,13 +31,13 @@ public class DelayedCounterOffer(Customer npc, ProductDefinition? product, int b
 
         if (acceptOnly)
         {
-            Main.Log($"Auto accepting the order of {npc.NPC.FullName}");
-            npc.AcceptContractClicked();
+            Main.Log($"Auto accepting the order of {customer.NPC.FullName}");
+            customer.AcceptContractClicked();
         }
         else
         {
-            Main.Log($"Auto counter-offer to {npc.NPC.FullName}: {bestQuantity}x {product!.Name} for ${newPrice:F0}");
-            npc.SendCounteroffer(product, bestQuantity, newPrice);
+            Main.Log($"Auto counter-offer to {customer.NPC.FullName}: {bestQuantity}x {product!.Name} for ${newPrice:F0}");
+            customer.SendCounteroffer(product, bestQuantity, newPrice);
         }
     }
 

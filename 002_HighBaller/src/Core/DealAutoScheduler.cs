@@ -56,11 +56,11 @@ namespace HighBaller.Core
                         // exactly 60 minutes left moves to the next window.
                         if (remaining > cutoffMin)
                         {
-                            Main.Log($"Window 5: current time {now} -> window {eWindow} (option {(int)i + 1}).", false, false);
-                            return (DealWindow)((int)i + 1);
+                            Main.Log($"Window 5: current time {now} -> window {eWindow} (option {i + 1}).", false, false);
+                            return (DealWindow)(i + 1);
                         }
                         // Fall through: pick the next window in the cycle.
-                        int nextIdx = ((int)i + 1) % 4;
+                        int nextIdx = (i + 1) % 4;
                         var nextWindow = (Il2CppScheduleOne.Economy.EDealWindow)nextIdx;
                         Main.Log($"Window 5: current window {eWindow} too close to cutoff (remaining {remaining} mins), falling back to {nextWindow} (option {nextIdx + 1}).", false, false);
                         return (DealWindow)(nextIdx + 1);

@@ -124,7 +124,7 @@ internal class SalesInfoFormatter
         // market value 50 and a top limit of 80 gives max(79, 100) = 100.
         float upperBound = Math.Max(
             (all.Count > 0
-                ? all.Max(ca => DealCalculator.CalculateSpendingLimits(ca.Customer).Item1)
+                ? all.Max(ca => DealCalculator.CalculateSpendingLimits(ca.Customer).MaxSpend)
                 : entry.Definition.MarketValue * 3f) - 1f,
             entry.Definition.MarketValue * 2f);
 

@@ -120,7 +120,7 @@ namespace HighBaller.Patches.Contracts
                 }
 
                 // Evaluate the initial offer against the live spend limit.
-                float maxSpend = DealCalculator.CalculateSpendingLimits(__instance).Item1;
+                float maxSpend = DealCalculator.CalculateSpendingLimits(__instance).MaxSpend;
                 // Compared against the floored limit: with max spend 512.8, a payment of 512 is
                 // accepted unchanged instead of countered.
                 if(info.Payment >= Math.Floor(maxSpend)) // Ignore this offer, they are willing to spend more

@@ -88,7 +88,7 @@ namespace HighBaller.Patches.CounterOffer
             if (offer == null) return;
 
             var customer = offer.Customer;
-            float maxSpend = DealCalculator.CalculateSpendingLimits(customer).Item1;
+            float maxSpend = DealCalculator.CalculateSpendingLimits(customer).MaxSpend;
 
             var ci = messageApp.CounterofferInterface;
             // The product currently selected in the interface takes precedence over the offer's

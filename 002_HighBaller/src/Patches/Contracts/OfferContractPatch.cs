@@ -78,7 +78,7 @@ namespace HighBaller.Patches.Contracts
                 {
                     Main.Log($"Skipping counter offer for {__instance.customerData.name} because they are over their max spend");
                         new DelayedCounterOffer(
-                            npc: __instance,
+                            customer: __instance,
                             product: product,
                             bestQuantity: entry.Quantity,
                             newPrice: info.Payment,
@@ -105,7 +105,7 @@ namespace HighBaller.Patches.Contracts
                     );
 
                     new DelayedCounterOffer(
-                        npc: __instance,
+                        customer: __instance,
                         product: product,
                         bestQuantity,
                         newPrice,
@@ -119,7 +119,7 @@ namespace HighBaller.Patches.Contracts
                 // With acceptOnly set and no product, zero quantity and zero price, no counter
                 // terms are supplied.
                 new DelayedCounterOffer(
-                        npc: __instance,
+                        customer: __instance,
                         product: null,
                         bestQuantity: 0,
                         newPrice: 0f,

@@ -29,12 +29,12 @@ namespace HighBaller.Patches.CounterOffer
                 return;
             }
             Main.Log($"CounterofferInterfaceChangeProductPatch: {newProduct.Name}");
-            OfferData streetData = OfferEvaluator.GetOfferData();
-            if (streetData == null) return;
+            OfferData offer = OfferEvaluator.GetOfferData();
+            if (offer == null) return;
 
-            Customer customer = streetData.Customer;
-            int quantity = streetData.Quantity;
-            float basePrice = streetData.Price;
+            Customer customer = offer.Customer;
+            int quantity = offer.Quantity;
+            float basePrice = offer.Price;
 
             (int bestQuantity, int newPrice) = DealCalculator.FindOptimalQuantity(
                 customer,

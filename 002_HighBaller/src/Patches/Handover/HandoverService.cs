@@ -103,7 +103,6 @@ namespace HighBaller.Patches.Handover
                 }
             }
 
-            // --- MATH LOGIC ---
             var optimalPackages = new System.Collections.Generic.List<ProductPackage<ItemSlot>>();
 
             // Qualities are tried in enum order from the minimum upward. The lowest quality that
@@ -138,8 +137,7 @@ namespace HighBaller.Patches.Handover
                 return true;
             }
 
-            // --- EXECUTION LOGIC ---
-            var ingredients = new Il2CppSystem.Collections.Generic.List<ItemInstance>();
+            var itemsToHandover = new Il2CppSystem.Collections.Generic.List<ItemInstance>();
 
             foreach (var pkg in optimalPackages)
             {
@@ -168,12 +166,12 @@ namespace HighBaller.Patches.Handover
                 // AvailableQuantity on a selected entry is used as the number of packages handed
                 // over.
                 itemCopy.Quantity = pkg.AvailableQuantity;
-                ingredients.Add(itemCopy);
+                itemsToHandover.Add(itemCopy);
             }
 
             // Inventory has already been reduced at this point. Returning false keeps the original
             // handler from running a second handover.
-            customer.ProcessHandover(customer.CurrentContract, ingredients, true, true);
+            customer.ProcessHandover(customer.CurrentContract, itemsToHandover, true, true);
             return false;
         }
     }
