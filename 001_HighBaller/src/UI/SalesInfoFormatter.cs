@@ -82,31 +82,31 @@ internal class SalesInfoFormatter
 
         // Customers with appeal above 0.05 count as potential buyers. Only they feed the averages
         // below, while "Overall Appeal" uses every known customer.
-        var conventionalCustomers = appeals.FindAll(ca => ca.Appeal > 0.05f);
+        var potentialCustomers = appeals.FindAll(ca => ca.Appeal > 0.05f);
 
-        var optimalPrice = PriceOptimizer.EvaluatePriceAcceptance(entry.Definition, appeals,
+        var maxSpenderScore = PriceOptimizer.EvaluatePriceAcceptance(entry.Definition, appeals,
             overridePrice.GetValueOrDefault(entry.Definition.Price));
 
-        var averageUnitCount = conventionalCustomers.Count > 0
-            ? conventionalCustomers.Average(ca => ca.PaymentQuantity.Quantity)
+        var averageUnitCount = potentialCustomers.Count > 0
+            ? potentialCustomers.Average(ca => ca.PaymentQuantity.Quantity)
             : 0;
-        var averagePayment = conventionalCustomers.Count > 0
-            ? FormatCurrency(conventionalCustomers.Average(ca => ca.PaymentQuantity.Payment))
+        var averagePayment = potentialCustomers.Count > 0
+            ? FormatCurrency(potentialCustomers.Average(ca => ca.PaymentQuantity.Payment))
             : FormatCurrency(0);
-        var averageUnitPrice = conventionalCustomers.Count > 0
-            ? FormatCurrency(conventionalCustomers.Average(ca => ca.PaymentQuantity.Payment / ca.PaymentQuantity.Quantity))
+        var averageUnitPrice = potentialCustomers.Count > 0
+            ? FormatCurrency(potentialCustomers.Average(ca => ca.PaymentQuantity.Payment / ca.PaymentQuantity.Quantity))
             : FormatCurrency(0);
 
         sb.Append("<section>Market Analysis</section>\n")
-            .Append($"<label>Potential Customers:</label> <value-good>{conventionalCustomers.Count}</value-good>\n")
+            .Append($"<label>Potential Customers:</label> <value-good>{potentialCustomers.Count}</value-good>\n")
             .Append($"<label>Average Order Size:</label> <value>{averageUnitCount:F1}</value>\n")
             .Append($"<label>Average Payment:</label> <value>{averagePayment}</value>\n")
             .Append($"<label>Per-Unit Price:</label> <value>{averageUnitPrice}</value>\n")
-            .Append($"<label>Max Spender Score:</label> <value>{optimalPrice:F2}</value>\n");
+            .Append($"<label>Max Spender Score:</label> <value>{maxSpenderScore:F2}</value>\n");
 
-        var avgAppeal = conventionalCustomers.Count > 0 ? conventionalCustomers.Average(ca => ca.Appeal) : 0;
-        var minAppeal = conventionalCustomers.Count > 0 ? conventionalCustomers.Min(ca => ca.Appeal) : 0;
-        var maxAppeal = conventionalCustomers.Count > 0 ? conventionalCustomers.Max(ca => ca.Appeal) : 0;
+        var avgAppeal = potentialCustomers.Count > 0 ? potentialCustomers.Average(ca => ca.Appeal) : 0;
+        var minAppeal = potentialCustomers.Count > 0 ? potentialCustomers.Min(ca => ca.Appeal) : 0;
+        var maxAppeal = potentialCustomers.Count > 0 ? potentialCustomers.Max(ca => ca.Appeal) : 0;
         var avgOverallAppeal = appeals.Count > 0 ? appeals.Average(ca => ca.Appeal) : 0;
         var minOverallAppeal = appeals.Count > 0 ? appeals.Min(ca => ca.Appeal) : 0;
 

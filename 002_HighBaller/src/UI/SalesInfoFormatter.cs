@@ -136,22 +136,22 @@ internal class SalesInfoFormatter
                 // Lines are matched by label text in the panel's current content, so these labels
                 // must stay identical to the placeholder labels above. It also relies on the
                 // returned string having been stored in the panel by then.
-                var (startingPrice, nolossPrice, maxRevenue, maxUnits) = result;
+                var (optimalPrice, noLossPrice, maxRevenue, maxUnits) = result;
                 // Zero units shows 0 per unit instead of dividing by zero.
                 float maxRevenuePerUnit = maxUnits > 0 ? maxRevenue / maxUnits : 0f;
 
                 string[] lines = _salesPanel.Content.Split('\n');
                 for (int i = 0; i < lines.Length; i++)
                     if (lines[i].Contains("Optimal Price:"))
-                        lines[i] = $"<label>Optimal Price:</label> <value>{FormatCurrency(startingPrice)}</value>";
+                        lines[i] = $"<label>Optimal Price:</label> <value>{FormatCurrency(optimalPrice)}</value>";
                     else if (lines[i].Contains("Expected Revenue:"))
                         lines[i] = $"<label>Expected Revenue:</label> <value>{FormatCurrency(maxRevenue)} ({FormatCurrency(maxRevenuePerUnit)}/unit)</value>";
                     else if (lines[i].Contains("Units Needed:"))
                         lines[i] = $"<label>Units Needed:</label> <value>{maxUnits}</value>";
                     else if (lines[i].Contains("No-Loss Price:"))
-                        lines[i] = $"<label>No-Loss Price:</label> <value>{FormatCurrency(nolossPrice)}</value>";
+                        lines[i] = $"<label>No-Loss Price:</label> <value>{FormatCurrency(noLossPrice)}</value>";
                     else if (lines[i].Contains("Max Markup:"))
-                        lines[i] = $"<label>Max Markup:</label> <value>{((startingPrice - entry.Definition.Price) / entry.Definition.Price) * 100f:F1}%</value>";
+                        lines[i] = $"<label>Max Markup:</label> <value>{((optimalPrice - entry.Definition.Price) / entry.Definition.Price) * 100f:F1}%</value>";
 
                 _salesPanel.Content = string.Join("\n", lines);
             });

@@ -131,7 +131,7 @@ namespace HighBaller.Patches.Contracts
                     return;
                 }
 
-                var updatedInitialOffer = new Core.Models.InitialOfferData
+                var initialOffer = new Core.Models.InitialOfferData
                 {
                     ProductId = entry.ProductID,
                     Quantity = entry.Quantity,
@@ -140,7 +140,7 @@ namespace HighBaller.Patches.Contracts
                 // The initial offer is passed so the calculation can compare against what the
                 // customer proposed.
                 var (newQuantity, newAmount) = DealCalculator.FindOptimalQuantity(
-                    __instance, product, entry.Quantity, updatedInitialOffer.Payment, updatedInitialOffer);
+                    __instance, product, entry.Quantity, initialOffer.Payment, initialOffer);
                 new Automation.DelayedCounterOffer(__instance, product, newQuantity, newAmount, accept:false).Start();
                 return;
             }

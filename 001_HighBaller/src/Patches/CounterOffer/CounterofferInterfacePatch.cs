@@ -90,10 +90,10 @@ namespace HighBaller.Patches.CounterOffer
             var customer = offer.Customer;
             float maxSpend = DealCalculator.CalculateSpendingLimits(customer).MaxSpend;
 
-            var ci = messageApp.CounterofferInterface;
+            var counterofferInterface = messageApp.CounterofferInterface;
             // The product currently selected in the interface takes precedence over the offer's
             // product.
-            var product = ci.selectedProduct ?? offer.Product;
+            var product = counterofferInterface.selectedProduct ?? offer.Product;
             int quantity = offer.Quantity;
             float price  = offer.Price;
 
@@ -121,7 +121,7 @@ namespace HighBaller.Patches.CounterOffer
                 // ChangeAmount runs the price-change postfix within this call, so the flag must be
                 // set first.
                 Main.SuppressNextPriceEval = true;
-                ci.PriceSelector.ChangeAmount(newPrice - (int)price);
+                counterofferInterface.PriceSelector.ChangeAmount(newPrice - (int)price);
             }
             // Runs once whether or not the price changed.
             OfferEvaluator.OfferPriceChangeCheckNoLog();
