@@ -83,8 +83,8 @@ namespace HighBaller.Core
         }
 
         /// <summary>
-        /// Runs only when enabled. Skips custom NPCs with mode 1 or higher, and needs an offered
-        /// contract and a conversation. Current is resolved from game time before mapping.
+        /// Runs only when enabled. Skips custom NPCs in NoAutomation mode or higher, and needs an
+        /// offered contract and a conversation. Current is resolved from game time before mapping.
         /// </summary>
         public static void TryAutoScheduleDeal(Customer customer)
         {
@@ -93,7 +93,7 @@ namespace HighBaller.Core
                 return;
             }
 
-            if (customer != null && (int)Config.GetCustomNpcMode(customer.NPC) >= 1)
+            if (customer != null && Config.GetCustomNpcMode(customer.NPC) >= S1APINPCHandling.NoAutomation)
             {
                 Main.Log($"Auto scheduling skipped for custom NPC: {(customer.customerData != null ? customer.customerData.name : (customer.NPC != null ? customer.NPC.FullName : null) ?? "unknown")}");
                 return;

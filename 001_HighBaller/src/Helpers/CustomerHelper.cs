@@ -306,7 +306,7 @@ namespace HighBaller.Helpers
                 if (customer.customerData == null)
                 {
                     // Relies on the numeric order of the mode values.
-                    if ((int)Config.GetCustomNpcMode(customer.NPC) >= 2)
+                    if (Config.GetCustomNpcMode(customer.NPC) >= S1APINPCHandling.Exclude)
                     {
                         Main.Log("Skipping custom NPC with missing customerData (Mode 2).");
                         return;

@@ -78,8 +78,8 @@ namespace HighBaller.Core
         }
 
         /// <summary>
-        /// Does nothing unless enabled in config. Skips custom NPCs with mode 1 or higher, and
-        /// customers lacking an offered contract, NPC or conversation.
+        /// Does nothing unless enabled in config. Skips custom NPCs in NoAutomation mode or higher,
+        /// and customers lacking an offered contract, NPC or conversation.
         /// </summary>
         public static void TryAutoScheduleDeal(Customer customer)
         {
@@ -88,8 +88,8 @@ namespace HighBaller.Core
                 return;
             }
 
-            // Custom NPCs in mode 1 or higher are not auto-scheduled
-            if (customer != null && (int)Config.GetCustomNpcMode(customer.NPC) >= 1)
+            // Custom NPCs in NoAutomation mode or higher are not auto-scheduled
+            if (customer != null && Config.GetCustomNpcMode(customer.NPC) >= S1APINPCHandling.NoAutomation)
             {
                 Main.Log($"Auto scheduling skipped for custom NPC: {(customer.customerData != null ? customer.customerData.name : (customer.NPC != null ? customer.NPC.FullName : null) ?? "unknown")}", false, false);
                 return;

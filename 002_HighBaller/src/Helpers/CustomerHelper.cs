@@ -305,7 +305,7 @@ namespace HighBaller.Helpers
 
         /// <summary>
         /// Skips null customers and those without an NPC. A customer missing customerData is kept
-        /// unless its custom NPC mode is 2 or higher. Duplicates by reference or by the same NPC
+        /// unless its custom NPC mode is Exclude or higher. Duplicates by reference or by the same NPC
         /// are not added again. Any exception is logged and the customer is skipped.
         /// </summary>
         private static void AddCustomer(List<Il2CppScheduleOne.Economy.Customer> customers,
@@ -326,8 +326,8 @@ namespace HighBaller.Helpers
 
                 if (customer.customerData == null)
                 {
-                    // Mode 2 and above skip custom NPCs with missing customerData
-                    if ((int)Config.GetCustomNpcMode(customer.NPC) >= 2)
+                    // Exclude and above skip custom NPCs with missing customerData
+                    if (Config.GetCustomNpcMode(customer.NPC) >= S1APINPCHandling.Exclude)
                     {
                         Main.Log("Skipping custom NPC with missing customerData (Mode 2).", false, false);
                         return;
